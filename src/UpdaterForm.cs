@@ -337,8 +337,8 @@ namespace TorraVan
                 };
                 Controls.Add(txtDir);
 
-                // Browse adjusts only targetDir and the text box. The new folder is scanned the
-                // next time the primary button is clicked.
+                // Browse adjusts only the text box. The new folder is scanned the next time the
+                // primary button is clicked, which sees it differ from targetDir.
                 btnBrowse = new CapyRoundButton
                 {
                     Text = "Chọn...",
@@ -481,9 +481,8 @@ namespace TorraVan
                     {
                         full = Path.Combine(full, "PelleVia");
                     }
-                    targetDir = full;
                     if (txtDir != null)
-                        txtDir.Text = targetDir;
+                        txtDir.Text = full;
                 }
             }
         }
@@ -512,9 +511,9 @@ namespace TorraVan
                 {
                     targetDir = newDir;
                     await CheckForUpdatesAsync();
-                    // Nothing to fetch in the new folder; the check has already shown the result,
-                    // so no download starts.
-                    if (pendingFiles.Count == 0)
+                    // The check failed or found nothing to fetch in the new folder; it has
+                    // already shown the result, so no download starts.
+                    if (manifest == null || pendingFiles.Count == 0)
                         return;
                 }
             }
