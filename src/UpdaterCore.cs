@@ -139,16 +139,11 @@ namespace TorraVan
             }
         }
 
-        /// <summary>
-        /// Writes the state through a temporary file, so a crash mid-write leaves the old state.
-        /// </summary>
         internal static void SaveState(string dir, string version, Dictionary<string, PatchStateEntry> map)
         {
             var ser = new JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 };
             string json = ser.Serialize(new PatchStateFile { version = version, files = map });
-            string file = Path.Combine(dir, StateFileName);
-            File.WriteAllText(file + ".tmp", json, new UTF8Encoding(false));
-            ReplaceFile(file + ".tmp", file);
+            File.WriteAllText(Path.Combine(dir, StateFileName), json, new UTF8Encoding(false));
         }
 
         /// <summary>
@@ -316,7 +311,6 @@ namespace TorraVan
         /// </summary>
         internal static void EnsureSupportFilesAndShortcuts(string dir, string baseUrl, bool createShortcuts)
         {
-            Directory.CreateDirectory(dir);
             if (!string.IsNullOrEmpty(baseUrl))
                 File.WriteAllText(Path.Combine(dir, PatchUrlFileName), baseUrl + Environment.NewLine, new UTF8Encoding(false));
 
@@ -457,7 +451,10 @@ namespace TorraVan
                     throw new Exception("Sai kích thước " + path + ": " + got + " thay vì " + size + " byte.");
                 if (!string.Equals(Sha256File(part), sha256, StringComparison.OrdinalIgnoreCase))
                     throw new Exception("Sai SHA-256: " + path);
-                ReplaceFile(part, dest);
+                // File.Move does not overwrite, so an existing target is deleted first.
+                if (File.Exists(dest))
+                    File.Delete(dest);
+                File.Move(part, dest);
             }
             catch (WebException ex)
             {
@@ -469,16 +466,6 @@ namespace TorraVan
                 File.Delete(part);
                 throw;
             }
-        }
-
-        /// <summary>
-        /// File.Move does not overwrite, so an existing target is deleted first.
-        /// </summary>
-        private static void ReplaceFile(string src, string dest)
-        {
-            if (File.Exists(dest))
-                File.Delete(dest);
-            File.Move(src, dest);
         }
     }
 }
