@@ -209,8 +209,11 @@ namespace TorraVan
                 var assembly = Assembly.GetExecutingAssembly();
                 using (var stream = assembly.GetManifestResourceStream("capy_logo.png"))
                 {
+                    // The image is copied, as one read from a stream needs that stream for its
+                    // whole life.
                     if (stream != null)
-                        return Image.FromStream(stream);
+                        using (var image = Image.FromStream(stream))
+                            return new Bitmap(image);
                 }
             }
             catch { }
@@ -522,17 +525,16 @@ namespace TorraVan
         }
 
         /// <summary>
-        /// In install mode this button always exits, whatever its label. In update mode it exits
-        /// while no manifest exists, while files are still pending (the update is mandatory) or
-        /// when an error path has set the close label. Only a complete, up-to-date install reaches
-        /// the game launch.
+        /// It exits while no manifest exists, while files are still pending (it is "Hủy" in install
+        /// mode, and the update is mandatory) or when an error path has set the close label. Only a
+        /// complete, up-to-date install reaches the game launch.
         /// </summary>
         private void OnSecondaryButtonClick()
         {
             if (isDownloading)
                 return;
 
-            if (isInstallMode || manifest == null || pendingFiles.Count > 0 || string.Equals(btnPlay.Text, "Đóng", StringComparison.Ordinal))
+            if (manifest == null || pendingFiles.Count > 0 || string.Equals(btnPlay.Text, "Đóng", StringComparison.Ordinal))
             {
                 Application.Exit();
                 return;
@@ -944,6 +946,8 @@ namespace TorraVan
                 Process[] procs = Process.GetProcessesByName(procName);
                 if (procs == null || procs.Length == 0)
                     return;
+                foreach (Process p in procs)
+                    p.Dispose();
                 Thread.Sleep(250);
             }
         }
@@ -1185,6 +1189,8 @@ namespace TorraVan
                 Process[] procs = Process.GetProcessesByName(procName);
                 if (procs == null || procs.Length == 0)
                     return;
+                foreach (Process p in procs)
+                    p.Dispose();
                 Thread.Sleep(80);
             }
         }
