@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using Xunit;
 
 namespace TorraVan.Tests
@@ -42,6 +44,89 @@ namespace TorraVan.Tests
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "patch_url.txt"), server.BaseUrl);
             return dir;
+        }
+
+        /// <summary>
+        /// Opens the install window on its own UI thread as Main does, and returns once it is shown
+        /// and its first check has started. It needs an X display (the README runs xvfb-run).
+        /// </summary>
+        private static Thread OpenInstallWindow(string dir, out UpdaterForm form)
+        {
+            UpdaterForm shown = null;
+            var ready = new ManualResetEventSlim();
+            var ui = new Thread(() =>
+            {
+                var f = new UpdaterForm(false, false, true, dir, true, false, false);
+                f.Shown += (s, e) => { shown = f; ready.Set(); };
+                Application.Run(f);
+            }) { IsBackground = true };
+            ui.Start();
+            Assert.True(ready.Wait(20000));
+            form = shown;
+            return ui;
+        }
+
+        /// <summary>Waits up to 20 s for an enabled control of the window that matches.</summary>
+        private static Control WaitFor(UpdaterForm form, Func<Control, bool> match)
+        {
+            Func<Control, Control> find = null;
+            find = parent =>
+            {
+                foreach (Control c in parent.Controls)
+                {
+                    if (c.Enabled && match(c))
+                        return c;
+                    Control inner = find(c);
+                    if (inner != null)
+                        return inner;
+                }
+                return null;
+            };
+            for (int i = 0; i < 200; i++)
+            {
+                var found = (Control)form.Invoke((Func<Control>)(() => find(form)));
+                if (found != null)
+                    return found;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("the window never showed what the test waits for");
+        }
+
+        private static void Click(UpdaterForm form, string text)
+        {
+            var button = (Button)WaitFor(form, c => c is Button && c.Text == text);
+            form.Invoke((Action)button.PerformClick);
+        }
+
+        [Fact]
+        public void InstallWindow_ChecksAnEditedFolderBeforeDownloadingAndPlayStartsAnInstalledGame()
+        {
+            using (var server = GameServer())
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PelleVia.exe"), Path.Combine(server.Folder, "PelleVia.exe"), true);
+                server.Publish("1.0.0");
+                string installed = GameDir(server);
+                UpdateLikeTheForm(installed);
+                // This folder's address names a port that nothing serves.
+                string unreachable = GameDir(new PatchServer());
+
+                Thread ui = OpenInstallWindow(GameDir(server), out UpdaterForm form);
+                Control box = WaitFor(form, c => c is TextBox);
+                WaitFor(form, c => c.Text == "Cài đặt ngay");
+                form.Invoke((Action)(() => box.Text = unreachable));
+                Click(form, "Cài đặt ngay");
+                WaitFor(form, c => c.Text == "Thử lại");
+                WaitFor(form, c => c.Text == "Không kiểm tra được máy chủ cập nhật");
+
+                form.Invoke((Action)(() => box.Text = installed));
+                Click(form, "Thử lại");
+                Click(form, "Vào game");
+                Assert.True(ui.Join(20000));
+                string log = Path.Combine(installed, "game_started.log");
+                for (int i = 0; i < 100 && !File.Exists(log); i++)
+                    Thread.Sleep(100);
+                Assert.True(File.Exists(log));
+            }
         }
 
         [Fact]
