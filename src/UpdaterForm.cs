@@ -1264,11 +1264,11 @@ namespace TorraVan
                 string rootFull = Path.GetFullPath(targetDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 string stagingFull = Path.GetFullPath(stagingDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
-                var verified  = UpdaterCore.LoadState(targetDir);
+                var savedState = UpdaterCore.LoadState(targetDir);
                 // Starts from a case-insensitive copy of the saved state, so applied files are
                 // merged with earlier entries; it starts empty when no state exists.
-                var stateMap = verified != null && verified.files != null
-                    ? new Dictionary<string, PatchStateEntry>(verified.files, StringComparer.OrdinalIgnoreCase)
+                var stateMap = savedState != null && savedState.files != null
+                    ? new Dictionary<string, PatchStateEntry>(savedState.files, StringComparer.OrdinalIgnoreCase)
                     : new Dictionary<string, PatchStateEntry>(StringComparer.OrdinalIgnoreCase);
 
                 int applied = 0;
@@ -1285,9 +1285,9 @@ namespace TorraVan
 
                     // An entry is skipped if its full relative path or its bare file name is
                     // protected. Skipped entries are neither moved nor recorded in the state.
-                    string rootName = Path.GetFileName(rel);
+                    string fileName = Path.GetFileName(rel);
                     if (UpdaterCore.ProtectedFiles.Contains(pf.path) ||
-                        UpdaterCore.ProtectedFiles.Contains(rootName))
+                        UpdaterCore.ProtectedFiles.Contains(fileName))
                         continue;
 
                     string srcPath = Path.GetFullPath(Path.Combine(stagingDir, rel));
@@ -1327,7 +1327,7 @@ namespace TorraVan
                 if (staged.allManifestFiles != null && staged.allManifestFiles.Count > 0)
                 {
                     var mf = new PatchManifest { version = staged.version, files = staged.allManifestFiles };
-                    cleaned = UpdaterCore.CleanupRemovedFiles(targetDir, verified, mf);
+                    cleaned = UpdaterCore.CleanupRemovedFiles(targetDir, savedState, mf);
 
                     var keep = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (PatchFile pf in staged.allManifestFiles)
