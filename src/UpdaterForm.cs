@@ -135,9 +135,9 @@ namespace TorraVan
             appBaseDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             // With no --dir the updater's own folder is treated as the game folder; a relative
             // --dir is made absolute against the current directory.
-            string cwd = string.IsNullOrEmpty(customDir) ? appBaseDir : Path.GetFullPath(customDir);
-            bool hasExe = File.Exists(Path.Combine(cwd, "PelleVia.exe")) ||
-                          File.Exists(Path.Combine(cwd, "PelleVia_Dev.exe"));
+            string workDir = string.IsNullOrEmpty(customDir) ? appBaseDir : Path.GetFullPath(customDir);
+            bool hasExe = File.Exists(Path.Combine(workDir, "PelleVia.exe")) ||
+                          File.Exists(Path.Combine(workDir, "PelleVia_Dev.exe"));
 
             // The --install switch forces install mode. Otherwise install mode applies only when
             // not launched from the game and neither game executable sits in the working folder. A
@@ -153,7 +153,7 @@ namespace TorraVan
             }
             else
             {
-                targetDir = cwd;
+                targetDir = workDir;
             }
 
             patchBaseUrl = UpdaterCore.LoadPatchBaseUrl(targetDir, appBaseDir);
@@ -1448,14 +1448,14 @@ namespace TorraVan
             if (HasArg(fixedArgs, "--smoke-test"))
                 return RunSmokeTest(dir, logPath);
 
-            bool from = HasArg(fixedArgs, "--from-game");
-            bool force = HasArg(fixedArgs, "--force-ui");
-            bool install = HasArg(fixedArgs, "--install");
+            bool fromGame = HasArg(fixedArgs, "--from-game");
+            bool forceUi = HasArg(fixedArgs, "--force-ui");
+            bool forceInstall = HasArg(fixedArgs, "--install");
             bool noShortcut = HasArg(fixedArgs, "--no-shortcut");
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new UpdaterForm(from, force, install, dir, noShortcut, noRun, verifyFiles));
+            Application.Run(new UpdaterForm(fromGame, forceUi, forceInstall, dir, noShortcut, noRun, verifyFiles));
             return 0;
         }
     }
