@@ -985,30 +985,30 @@ namespace TorraVan
         /// counts. It returns 0 on success and 2 on any error. The saved state is refreshed only
         /// when nothing is pending and the folder exists.
         /// </summary>
-        private static int RunDryCheck(string targetDir, bool forceVerify, string logPath)
+        private static int RunDryCheck(string customDir, bool forceVerify, string logPath)
         {
             var sb = new System.Text.StringBuilder();
             var sw = Stopwatch.StartNew();
             string appBase = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
-            string td = string.IsNullOrEmpty(targetDir) ? appBase : Path.GetFullPath(targetDir);
-            string baseUrl = UpdaterCore.LoadPatchBaseUrl(td, appBase);
+            string targetDir = string.IsNullOrEmpty(customDir) ? appBase : Path.GetFullPath(customDir);
+            string baseUrl = UpdaterCore.LoadPatchBaseUrl(targetDir, appBase);
 
             try
             {
                 PatchManifest m = UpdaterCore.FetchManifest(baseUrl, 15000);
-                PatchStateFile prev = UpdaterCore.LoadState(td);
+                PatchStateFile prev = UpdaterCore.LoadState(targetDir);
                 List<PatchFile> pending;
                 long bytes;
                 Dictionary<string, PatchStateEntry> verified;
                 int hits, checks;
-                UpdaterCore.ScanLocalFiles(td, m, prev, forceVerify, out pending, out bytes, out verified, out hits, out checks);
-                if (pending.Count == 0 && Directory.Exists(td))
-                    UpdaterCore.SaveState(td, m.version, verified);
+                UpdaterCore.ScanLocalFiles(targetDir, m, prev, forceVerify, out pending, out bytes, out verified, out hits, out checks);
+                if (pending.Count == 0 && Directory.Exists(targetDir))
+                    UpdaterCore.SaveState(targetDir, m.version, verified);
                 sw.Stop();
 
                 // Output is key=value lines, with the first line giving the overall result flag.
                 sb.AppendLine("DRY_CHECK_OK=1");
-                sb.AppendLine("dir=" + td);
+                sb.AppendLine("dir=" + targetDir);
                 sb.AppendLine("version=" + m.version);
                 sb.AppendLine("totalFiles=" + m.files.Count);
                 sb.AppendLine("pending=" + pending.Count);
@@ -1034,23 +1034,23 @@ namespace TorraVan
         /// rescan finds nothing pending, the stale file is gone, the updater was copied and the URL
         /// file was written. It returns 0 on pass, 3 when a check fails and 4 on an exception.
         /// </summary>
-        private static int RunSmokeTest(string targetDir, string logPath)
+        private static int RunSmokeTest(string customDir, string logPath)
         {
             var sb = new System.Text.StringBuilder();
             var sw = Stopwatch.StartNew();
             string appBase = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
-            string td = string.IsNullOrEmpty(targetDir)
+            string targetDir = string.IsNullOrEmpty(customDir)
                 ? Path.Combine(Path.GetTempPath(), "capy_updater_smoke")
-                : Path.GetFullPath(targetDir);
-            string baseUrl = UpdaterCore.LoadPatchBaseUrl(td, appBase);
+                : Path.GetFullPath(customDir);
+            string baseUrl = UpdaterCore.LoadPatchBaseUrl(targetDir, appBase);
 
             try
             {
                 // Any existing contents of the test folder are deleted first, including a folder
                 // given with --dir.
-                if (Directory.Exists(td))
-                    Directory.Delete(td, true);
-                Directory.CreateDirectory(td);
+                if (Directory.Exists(targetDir))
+                    Directory.Delete(targetDir, true);
+                Directory.CreateDirectory(targetDir);
 
                 // The test uses up to five of the smallest non-empty files whose paths contain no
                 // "..", to keep the download small.
@@ -1077,50 +1077,50 @@ namespace TorraVan
                 // A file that appears in the fake previous state but not in the test manifest, so
                 // the cleanup should treat it as removed and delete it.
                 string stalePath = "old_obsolete_asset.txt";
-                string staleDest = Path.Combine(td, stalePath);
+                string staleDest = Path.Combine(targetDir, stalePath);
                 File.WriteAllText(staleDest, "stale", System.Text.Encoding.UTF8);
                 var prevState = new Dictionary<string, PatchStateEntry>(StringComparer.OrdinalIgnoreCase);
                 prevState[stalePath] = new PatchStateEntry { size = 5, mtimeUtcTicks = 1, sha256 = "00" };
                 // The fake state is saved and read back, so prevFile comes through the same
                 // LoadState path that real runs use.
-                UpdaterCore.SaveState(td, "0.0.0", prevState);
-                PatchStateFile prevFile = UpdaterCore.LoadState(td);
+                UpdaterCore.SaveState(targetDir, "0.0.0", prevState);
+                PatchStateFile prevFile = UpdaterCore.LoadState(targetDir);
 
                 List<PatchFile> pending;
                 long bytes;
                 Dictionary<string, PatchStateEntry> verified;
                 int pendingHits, pendingChecks;
-                UpdaterCore.ScanLocalFiles(td, testManifest, prevFile, false, out pending, out bytes, out verified, out pendingHits, out pendingChecks);
+                UpdaterCore.ScanLocalFiles(targetDir, testManifest, prevFile, false, out pending, out bytes, out verified, out pendingHits, out pendingChecks);
 
                 var verifiedLock = new object();
                 // Blocks on the async download, since this mode has no message loop; a null
                 // progress callback is passed.
-                UpdaterCore.DownloadPendingParallelAsync(baseUrl, td, pending, verified, verifiedLock, null)
+                UpdaterCore.DownloadPendingParallelAsync(baseUrl, targetDir, pending, verified, verifiedLock, null)
                     .GetAwaiter().GetResult();
 
-                int cleaned = UpdaterCore.CleanupRemovedFiles(td, prevFile, testManifest);
-                UpdaterCore.SaveState(td, testManifest.version, verified);
+                int cleaned = UpdaterCore.CleanupRemovedFiles(targetDir, prevFile, testManifest);
+                UpdaterCore.SaveState(targetDir, testManifest.version, verified);
 
                 // Passing false skips shortcut creation while still writing the support files that
                 // the checks below look for.
-                UpdaterCore.EnsureSupportFilesAndShortcuts(td, baseUrl, false);
+                UpdaterCore.EnsureSupportFilesAndShortcuts(targetDir, baseUrl, false);
 
-                PatchStateFile afterState = UpdaterCore.LoadState(td);
+                PatchStateFile afterState = UpdaterCore.LoadState(targetDir);
                 List<PatchFile> pending2;
                 long bytes2;
                 Dictionary<string, PatchStateEntry> verified2;
                 int hits2, checks2;
                 // The second scan runs against the freshly saved state; every test file should be
                 // found with none pending.
-                UpdaterCore.ScanLocalFiles(td, testManifest, afterState, false, out pending2, out bytes2, out verified2, out hits2, out checks2);
+                UpdaterCore.ScanLocalFiles(targetDir, testManifest, afterState, false, out pending2, out bytes2, out verified2, out hits2, out checks2);
 
                 bool staleRemoved = !File.Exists(staleDest);
-                bool copiedSelf = File.Exists(Path.Combine(td, "TorraVan.exe"));
-                bool urlSaved = File.Exists(Path.Combine(td, "patch_url.txt"));
+                bool copiedSelf = File.Exists(Path.Combine(targetDir, "TorraVan.exe"));
+                bool urlSaved = File.Exists(Path.Combine(targetDir, "patch_url.txt"));
                 sw.Stop();
 
                 sb.AppendLine("SMOKE_TEST_OK=" + (pending2.Count == 0 && staleRemoved && copiedSelf && urlSaved ? "1" : "0"));
-                sb.AppendLine("dir=" + td);
+                sb.AppendLine("dir=" + targetDir);
                 sb.AppendLine("downloaded=" + pending.Count);
                 sb.AppendLine("bytes=" + bytes);
                 sb.AppendLine("cleanedCount=" + cleaned);
