@@ -987,7 +987,7 @@ namespace TorraVan
         /// </summary>
         private static int RunDryCheck(string customDir, bool forceVerify, string logPath)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             var sw = Stopwatch.StartNew();
             string appBase = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             string targetDir = string.IsNullOrEmpty(customDir) ? appBase : Path.GetFullPath(customDir);
@@ -1036,7 +1036,7 @@ namespace TorraVan
         /// </summary>
         private static int RunSmokeTest(string customDir, string logPath)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             var sw = Stopwatch.StartNew();
             string appBase = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             string targetDir = string.IsNullOrEmpty(customDir)
@@ -1078,7 +1078,7 @@ namespace TorraVan
                 // the cleanup should treat it as removed and delete it.
                 string stalePath = "old_obsolete_asset.txt";
                 string staleDest = Path.Combine(targetDir, stalePath);
-                File.WriteAllText(staleDest, "stale", System.Text.Encoding.UTF8);
+                File.WriteAllText(staleDest, "stale", Encoding.UTF8);
                 var prevState = new Dictionary<string, PatchStateEntry>(StringComparer.OrdinalIgnoreCase);
                 prevState[stalePath] = new PatchStateEntry { size = 5, mtimeUtcTicks = 1, sha256 = "00" };
                 // The fake state is saved and read back, so prevFile comes through the same
@@ -1235,7 +1235,7 @@ namespace TorraVan
         /// </summary>
         private static int RunApplyStaged(string customDir, int waitPid, string explicitExe, bool selfReplace, bool noRun, string logPath)
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             string appBase = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
             string targetDir = string.IsNullOrEmpty(customDir) ? appBase : Path.GetFullPath(customDir);
             string gameExe = UpdaterCore.ResolveGameExeName(targetDir, explicitExe);
@@ -1252,7 +1252,7 @@ namespace TorraVan
                 if (!File.Exists(manifestPath))
                     throw new FileNotFoundException("Không tìm thấy staged_manifest.json", manifestPath);
 
-                string json = File.ReadAllText(manifestPath, System.Text.Encoding.UTF8);
+                string json = File.ReadAllText(manifestPath, Encoding.UTF8);
                 // Raises the serializer's length limit to 32 MiB so a large file list can be read.
                 var ser = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 32 * 1024 * 1024 };
                 var staged = ser.Deserialize<StagedPatchManifest>(json);
